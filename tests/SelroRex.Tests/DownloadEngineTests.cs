@@ -64,4 +64,127 @@ public class DownloadEngineTests
         Assert.Equal("clip.mp4", item.FileName);
         Assert.Equal(video, File.ReadAllBytes(Path.Combine(_target, "clip.mp4")));
     }
+
+    [Fact]
+    public async Task PlainHttpWaitsForConsentThenDownloads()
+    {
+        var requests = 0;
+        await using var server = await TestServer.StartAsync(app => app.MapGet("/f.bin", () =>
+        {
+            Interlocked.Increment(ref requests);
+            return Results.Bytes(Payload, "application/octet-stream");
+        }));
+        var item = Item(server.BaseUrl + "/f.bin");
+        item.AllowInsecureHttp = false;
+
+        await Engine().RunAsync(item, 4, CancellationToken.None);
+        Assert.Equal((DownloadStatus.NeedsConfirmation, ConfirmationKind.InsecureHttp, 0), (item.Status, item.Confirmation, requests));
+
+        item.AllowInsecureHttp = true;
+        await Engine().RunAsync(item, 4, CancellationToken.None);
+        Assert.Equal(DownloadStatus.Completed, item.Status);
+        Assert.Equal(Payload, File.ReadAllBytes(item.FinalPath!));
+    }
+
+    [Fact]
+    public async Task ExistingFileWaitsForOverwriteThenReplacesIt()
+    {
+        await using var server = await RangeServer(Payload);
+        var path = Path.Combine(_target, "f.bin");
+        File.WriteAllText(path, "older");
+        var item = Item(server.BaseUrl + "/files/f.bin");
+
+        await Engine().RunAsync(item, 4, CancellationToken.None);
+        Assert.Equal((DownloadStatus.NeedsConfirmation, ConfirmationKind.Overwrite), (item.Status, item.Confirmation));
+        Assert.Equal("older", File.ReadAllText(path));
+        Assert.True(File.Exists(Engine().StagingFile(item)));
+
+        item.OverwriteConfirmed = true;
+        await Engine().RunAsync(item, 4, CancellationToken.None);
+        Assert.Equal(DownloadStatus.Completed, item.Status);
+        Assert.Equal(Payload, File.ReadAllBytes(path));
+    }
+
+    [Fact]
+    public async Task SavedPartialRecordResumesFromItsCommittedBytes()
+    {
+        var ranges = new List<string>();
+        await using var server = await TestServer.StartAsync(app => app.MapGet("/f.bin", (HttpRequest request) =>
+        {
+            lock (ranges) ranges.Add(request.Headers.Range.ToString());
+            return Results.Bytes(Payload, "application/octet-stream", enableRangeProcessing: true,
+                entityTag: new EntityTagHeaderValue("\"v1\""));
+        }));
+        // What a saved record looks like after the app closed mid-download.
+        var item = Item(server.BaseUrl + "/f.bin");
+        item.FileName = "f.bin";
+        item.TotalSize = Payload.Length;
+        item.ETag = "\"v1\"";
+        item.RangesSupported = true;
+        item.Segments = new() { new Segment { Start = 0, End = Payload.Length - 1, Downloaded = 1000 } };
+        var engine = Engine();
+        Directory.CreateDirectory(engine.StagingDirectory(item));
+        File.WriteAllBytes(engine.StagingFile(item), Payload[..1500]);
+
+        await engine.RunAsync(item, 4, CancellationToken.None);
+
+        Assert.Equal(DownloadStatus.Completed, item.Status);
+        Assert.Equal(new[] { $"bytes=1000-{Payload.Length - 1}" }, ranges);
+        Assert.Equal(Payload, File.ReadAllBytes(item.FinalPath!));
+    }
+
+    [Fact]
+    public async Task ServerIgnoringRangesFallsBackToOneConnection()
+    {
+        // Answers the one-byte probe as a range, then ignores every later range.
+        await using var server = await TestServer.StartAsync(app => app.MapGet("/f.bin", (HttpRequest request) =>
+            request.Headers.Range.ToString() == "bytes=0-0"
+                ? Results.Bytes(Payload, "application/octet-stream", enableRangeProcessing: true, entityTag: new EntityTagHeaderValue("\"v1\""))
+                : Results.Bytes(Payload, "application/octet-stream", entityTag: new EntityTagHeaderValue("\"v1\""))));
+        var item = Item(server.BaseUrl + "/f.bin");
+
+        await Engine().RunAsync(item, 4, CancellationToken.None);
+
+        Assert.Equal(DownloadStatus.Completed, item.Status);
+        Assert.True(item.RangesDisabled);
+        Assert.Single(item.Segments);
+        Assert.Equal(Payload, File.ReadAllBytes(item.FinalPath!));
+    }
+
+    [Fact]
+    public async Task FileChangingMidDownloadRestartsWithTheNewVersion()
+    {
+        var newer = Payload.Select(b => (byte)~b).ToArray();
+        var version = 1;
+        await using var server = await TestServer.StartAsync(app => app.MapGet("/f.bin", () =>
+        {
+            // The first probe sees version 1; everything after it, version 2.
+            var current = Interlocked.Exchange(ref version, 2);
+            return Results.Bytes(current == 1 ? Payload : newer, "application/octet-stream",
+                enableRangeProcessing: true, entityTag: new EntityTagHeaderValue($"\"v{current}\""));
+        }));
+        var item = Item(server.BaseUrl + "/f.bin");
+
+        await Engine().RunAsync(item, 4, CancellationToken.None);
+
+        Assert.Equal(DownloadStatus.Completed, item.Status);
+        Assert.Equal(1, item.Restarts);
+        Assert.Equal(newer, File.ReadAllBytes(item.FinalPath!));
+    }
+
+    [Fact]
+    public async Task MissingFileAndFullDiskStopTheDownload()
+    {
+        await using var server = await RangeServer(Payload);
+
+        var missing = await Assert.ThrowsAsync<DownloadException>(() =>
+            Engine().RunAsync(Item(server.BaseUrl + "/nothing-here"), 4, CancellationToken.None));
+        Assert.Equal(FailureKind.Expired, missing.Kind);
+
+        var engine = Engine();
+        engine.FreeSpaceProbe = _ => 1000;
+        var full = await Assert.ThrowsAsync<DownloadException>(() =>
+            engine.RunAsync(Item(server.BaseUrl + "/files/f.bin"), 4, CancellationToken.None));
+        Assert.Equal(FailureKind.DiskFull, full.Kind);
+    }
 }
