@@ -6,6 +6,7 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
 namespace SelroRex.Tests;
@@ -29,6 +30,40 @@ sealed class TestServer : IAsyncDisposable
         map(app);
         await app.StartAsync();
         return new TestServer(app, app.Urls.First().TrimEnd('/'));
+    }
+
+    /// <summary>Serves data with ranges and a strong ETag, 16 KB every chunkDelay, so a test can
+    /// act in the middle of a download; starts records the offset each request asked for.</summary>
+    public static void MapSlowFile(WebApplication app, string path, byte[] data, List<long> starts, TimeSpan chunkDelay) =>
+        app.MapGet(path, async (HttpContext context) =>
+        {
+            var range = context.Request.GetTypedHeaders().Range?.Ranges.FirstOrDefault();
+            long from = range?.From ?? 0, to = range?.To ?? data.Length - 1;
+            lock (starts) starts.Add(from);
+            var response = context.Response;
+            response.Headers.ETag = "\"slow\"";
+            response.ContentType = "application/octet-stream";
+            if (range is not null)
+            {
+                response.StatusCode = 206;
+                response.Headers.ContentRange = $"bytes {from}-{to}/{data.Length}";
+            }
+            response.ContentLength = to - from + 1;
+            for (var position = from; position <= to; position += 16384)
+            {
+                await response.Body.WriteAsync(data.AsMemory((int)position, (int)Math.Min(16384, to - position + 1)), context.RequestAborted);
+                await response.Body.FlushAsync(context.RequestAborted);
+                await Task.Delay(chunkDelay, context.RequestAborted);
+            }
+        });
+
+    public static async Task WaitFor(Func<bool> condition, string what)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            if (waited > 30_000) throw new TimeoutException("Waited too long for " + what);
+            await Task.Delay(20);
+        }
     }
 
     public ValueTask DisposeAsync() => _app.DisposeAsync();

@@ -1,0 +1,282 @@
+/*
+ * The download list: keeps the items in queue order, starts Queued items in that order while fewer
+ * than MaxConcurrentDownloads run, and carries out the list's commands (pause, resume, cancel,
+ * retry, remove, move, the two confirmations). A running download stops through its own token;
+ * what asked for the stop decides the status it ends in. Every change is saved to the list file,
+ * so a new manager on the same folder picks the list up again, and a speed sampler measures the
+ * running items about once a second for the main window's summary.
+ */
+namespace SelroRex.Core;
+
+/// <summary>The queue of downloads behind the main window.</summary>
+public sealed class DownloadManager
+{
+    /// <summary>Why a running download was asked to stop, which decides how it ends.</summary>
+    enum StopReason { None, Pause, Cancel, Remove, Shutdown }
+
+    sealed class Run
+    {
+        public readonly CancellationTokenSource Cts = new();
+        public StopReason Stop;
+        public Task Task = Task.CompletedTask;
+        public long LastBytes;
+    }
+
+    readonly DownloadEngine _engine;
+    readonly Func<AppSettings> _settings;
+    readonly string _listFile;
+    readonly object _gate = new();
+    readonly object _saveGate = new();
+    readonly List<DownloadItem> _items;
+    readonly Dictionary<Guid, Run> _running = new();
+    readonly Timer _speedTimer;
+    DateTime _lastSample = DateTime.UtcNow;
+    bool _stopping;
+
+    /// <param name="engine">Builds the engine, given the callback that saves an item.</param>
+    /// <param name="settings">Read each time the queue starts downloads, so saved settings apply at once.</param>
+    /// <param name="listFile">The saved list, read back here.</param>
+    public DownloadManager(Func<Action<DownloadItem>, DownloadEngine> engine, Func<AppSettings> settings, string listFile)
+    {
+        _engine = engine(_ => Save());
+        _settings = settings;
+        _listFile = listFile;
+        _items = JsonFiles.Read<List<DownloadItem>>(listFile) ?? new();
+        // A download that was running when the app closed goes back into the queue.
+        foreach (var item in _items.Where(i => i.IsActive || i.Status == DownloadStatus.Verifying))
+            item.Status = DownloadStatus.Queued;
+        _speedTimer = new Timer(_ => SampleSpeed(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+        Pump();
+    }
+
+    /// <summary>A snapshot of the items in queue order, safe to read while downloads run.</summary>
+    public IReadOnlyList<DownloadItem> Items { get { lock (_gate) return _items.ToList(); } }
+
+    public void Add(DownloadItem item, bool startNow)
+    {
+        item.Status = startNow ? DownloadStatus.Queued : DownloadStatus.Paused;
+        lock (_gate) _items.Add(item);
+        Changed();
+    }
+
+    public void Pause(Guid id) => Act(id, (item, run) =>
+    {
+        if (run is not null) Stop(run, StopReason.Pause);
+        else if (item.Status == DownloadStatus.Queued) item.Status = DownloadStatus.Paused;
+    });
+
+    public void Resume(Guid id) => Act(id, (item, run) =>
+    {
+        if (run is null && item.Status == DownloadStatus.Paused) item.Status = DownloadStatus.Queued;
+    });
+
+    /// <summary>Ends the item as Cancelled and deletes its staged data, now or when its run has stopped.</summary>
+    public void Cancel(Guid id) => Act(id, (item, run) =>
+    {
+        if (run is not null) Stop(run, StopReason.Cancel);
+        else if (item.Status != DownloadStatus.Completed)
+        {
+            Discard(item);
+            item.Status = DownloadStatus.Cancelled;
+        }
+    });
+
+    /// <summary>Queues a failed or cancelled item again; a failed one resumes from its staged data.</summary>
+    public void Retry(Guid id) => Act(id, (item, run) =>
+    {
+        if (run is not null || item.Status is not (DownloadStatus.Failed or DownloadStatus.Cancelled)) return;
+        item.Message = null;
+        item.Status = DownloadStatus.Queued;
+    });
+
+    /// <summary>Takes the item off the list and deletes its staged data; a completed file stays.</summary>
+    public void Remove(Guid id) => Act(id, (item, run) =>
+    {
+        _items.Remove(item);
+        if (run is not null) Stop(run, StopReason.Remove);
+        else if (item.Status != DownloadStatus.Completed) _engine.DeleteStaging(item);
+    });
+
+    /// <summary>Moves the item one place up (-1) or down (+1) in the start order, within the list.</summary>
+    public void Move(Guid id, int delta) => Act(id, (item, _) =>
+    {
+        var index = _items.IndexOf(item);
+        var target = Math.Clamp(index + delta, 0, _items.Count - 1);
+        _items.RemoveAt(index);
+        _items.Insert(target, item);
+    });
+
+    public void ConfirmInsecureHttp(Guid id) => Act(id, (item, run) =>
+    {
+        if (run is not null || item.Status != DownloadStatus.NeedsConfirmation) return;
+        item.AllowInsecureHttp = true;
+        Requeue(item);
+    });
+
+    /// <summary>Replaces the existing file, or keeps both by saving under the first free name; the
+    /// engine then finalizes the data it already staged.</summary>
+    public void ResolveOverwrite(Guid id, bool overwrite) => Act(id, (item, run) =>
+    {
+        if (run is not null || item.Status != DownloadStatus.NeedsConfirmation) return;
+        if (overwrite) item.OverwriteConfirmed = true;
+        else
+        {
+            item.FileName = Path.GetFileName(FileNameSanitizer.UniquePath(item.Directory, item.FileName ?? "download"));
+            item.FileNameChosenByUser = true;
+        }
+        Requeue(item);
+    });
+
+    /// <summary>Starts Queued items in list order while fewer than the allowed number run.</summary>
+    public void Pump()
+    {
+        lock (_gate)
+        {
+            if (_stopping) return;
+            var settings = _settings();
+            foreach (var item in _items)
+            {
+                if (_running.Count >= settings.MaxConcurrentDownloads) break;
+                if (item.Status != DownloadStatus.Queued || _running.ContainsKey(item.Id)) continue;
+                var run = new Run { LastBytes = item.DurableBytes() };
+                _running[item.Id] = run;
+                item.Status = DownloadStatus.Connecting;
+                var connections = settings.ConnectionsPerDownload;
+                run.Task = Task.Run(() => RunAsync(item, run, connections));
+            }
+        }
+    }
+
+    /// <summary>At exit: stops the running downloads, waits briefly for them and saves them as
+    /// Queued, so they continue at the next start.</summary>
+    public void Shutdown()
+    {
+        Task[] tasks;
+        lock (_gate)
+        {
+            _stopping = true;
+            foreach (var run in _running.Values) Stop(run, StopReason.Shutdown);
+            tasks = _running.Values.Select(r => r.Task).ToArray();
+        }
+        _speedTimer.Dispose();
+        Task.WaitAll(tasks, TimeSpan.FromSeconds(5));
+        Save();
+    }
+
+    async Task RunAsync(DownloadItem item, Run run, int connections)
+    {
+        try
+        {
+            // Completed and NeedsConfirmation stay as the engine leaves them.
+            await _engine.RunAsync(item, connections, run.Cts.Token).ConfigureAwait(false);
+        }
+        catch (Exception) when (run.Cts.IsCancellationRequested)
+        {
+            item.Status = run.Stop switch
+            {
+                StopReason.Pause => DownloadStatus.Paused,
+                StopReason.Shutdown => DownloadStatus.Queued,
+                _ => DownloadStatus.Cancelled,
+            };
+            if (run.Stop is StopReason.Cancel or StopReason.Remove) Discard(item);
+        }
+        catch (DownloadException ex)
+        {
+            item.Status = DownloadStatus.Failed;
+            item.Message = ex.Message;
+            Log.Warn($"Download failed ({ex.Kind}) for {UrlPolicy.Redact(item.Url)}: {ex.Message}");
+        }
+        catch (Exception ex)
+        {
+            item.Status = DownloadStatus.Failed;
+            item.Message = "Unexpected error: " + ex.Message;
+            Log.Error($"Download crashed for {UrlPolicy.Redact(item.Url)}: {ex}");
+        }
+        finally
+        {
+            item.SpeedBytesPerSecond = 0;
+            item.Eta = null;
+            lock (_gate) _running.Remove(item.Id);
+            run.Cts.Dispose();
+            Changed();
+        }
+    }
+
+    /// <summary>Finds the item, applies a command under the list's lock, then saves and pumps.</summary>
+    void Act(Guid id, Action<DownloadItem, Run?> command)
+    {
+        lock (_gate)
+        {
+            var item = _items.FirstOrDefault(i => i.Id == id);
+            if (item is null) return;
+            command(item, _running.GetValueOrDefault(id));
+        }
+        Changed();
+    }
+
+    static void Stop(Run run, StopReason reason)
+    {
+        run.Stop = reason;
+        run.Cts.Cancel();
+    }
+
+    static void Requeue(DownloadItem item)
+    {
+        item.Confirmation = ConfirmationKind.None;
+        item.Message = null;
+        item.Status = DownloadStatus.Queued;
+    }
+
+    /// <summary>Deletes the staged data and forgets what it was, so a retry starts from scratch.</summary>
+    void Discard(DownloadItem item)
+    {
+        _engine.DeleteStaging(item);
+        item.Segments = new List<Segment>();
+        item.TotalSize = null;
+        item.ETag = null;
+        item.LastModified = null;
+        item.RangesSupported = false;
+        item.Restarts = 0;
+        Interlocked.Exchange(ref item.LiveBytes, 0);
+    }
+
+    void Changed()
+    {
+        Save();
+        Pump();
+    }
+
+    void Save()
+    {
+        try
+        {
+            var snapshot = Items;
+            lock (_saveGate) JsonFiles.WriteAtomic(_listFile, snapshot);
+        }
+        catch (Exception ex)
+        {
+            Log.Warn("Couldn't save the download list: " + ex.Message);
+        }
+    }
+
+    /// <summary>Speed from committed plus live bytes since the last sample; ETA from what is left.</summary>
+    void SampleSpeed()
+    {
+        var now = DateTime.UtcNow;
+        var seconds = (now - _lastSample).TotalSeconds;
+        _lastSample = now;
+        if (seconds <= 0) return;
+        List<(DownloadItem Item, Run Run)> running;
+        lock (_gate)
+            running = _items.Where(i => _running.ContainsKey(i.Id)).Select(i => (i, _running[i.Id])).ToList();
+        foreach (var (item, run) in running)
+        {
+            var bytes = item.DurableBytes() + Interlocked.Read(ref item.LiveBytes);
+            // A reset (restart from zero) moves the count backwards; that is no speed.
+            var speed = Math.Max(0, bytes - run.LastBytes) / seconds;
+            run.LastBytes = bytes;
+            item.SpeedBytesPerSecond = speed;
+            item.Eta = speed > 0 && item.TotalSize is { } total ? TimeSpan.FromSeconds(Math.Max(0, total - bytes) / speed) : null;
+        }
+    }
+}
