@@ -172,13 +172,14 @@ public sealed class DownloadManager
         }
         catch (Exception) when (run.Cts.IsCancellationRequested)
         {
+            // The data goes before the status changes, so a Cancelled item never has any left.
+            if (run.Stop is StopReason.Cancel or StopReason.Remove) Discard(item);
             item.Status = run.Stop switch
             {
                 StopReason.Pause => DownloadStatus.Paused,
                 StopReason.Shutdown => DownloadStatus.Queued,
                 _ => DownloadStatus.Cancelled,
             };
-            if (run.Stop is StopReason.Cancel or StopReason.Remove) Discard(item);
         }
         catch (DownloadException ex)
         {
