@@ -12,8 +12,10 @@ if ! command -v yt-dlp >/dev/null; then
 fi
 
 export SELROREX_TEST_CERT="${SELROREX_TEST_CERT:-/tmp/selrorex-test-cert/localhost.pfx}"
-if [ ! -f "$SELROREX_TEST_CERT" ]; then
-  dir="$(dirname "$SELROREX_TEST_CERT")"
+dir="$(dirname "$SELROREX_TEST_CERT")"
+# Made again when missing, about to expire, or no longer in the system's store.
+if [ ! -f "$SELROREX_TEST_CERT" ] || [ ! -f /usr/local/share/ca-certificates/selrorex-test.crt ] ||
+   ! openssl x509 -checkend 86400 -noout -in "$dir/cert.pem" >/dev/null 2>&1; then
   mkdir -p "$dir"
   openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=127.0.0.1" \
     -addext "subjectAltName=IP:127.0.0.1" -keyout "$dir/key.pem" -out "$dir/cert.pem" 2>/dev/null

@@ -131,6 +131,11 @@ public sealed class BrowserMessageHandler
         {
             return HandoffEvaluator.ProbeFailureReason(ex);
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            // The window that asked is closing as Cancel; this answer only has to end its wait.
+            return "The browser stopped waiting for an answer.";
+        }
     }
 
     private static string? HostOf(string? url) =>

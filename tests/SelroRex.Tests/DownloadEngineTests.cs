@@ -63,6 +63,10 @@ public class DownloadEngineTests
         Assert.Equal(DownloadStatus.Completed, item.Status);
         Assert.Equal("clip.mp4", item.FileName);
         Assert.Equal(video, File.ReadAllBytes(Path.Combine(_target, "clip.mp4")));
+
+        var missing = new DownloadItem { Url = server.BaseUrl + "/media/gone.mp4", Directory = _target, VideoPage = true };
+        var failure = await Assert.ThrowsAsync<DownloadException>(() => Engine().RunAsync(missing, 4, CancellationToken.None));
+        Assert.StartsWith("ERROR:", failure.Message);
     }
 
     [Fact]

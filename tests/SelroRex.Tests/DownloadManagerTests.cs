@@ -110,6 +110,24 @@ public class DownloadManagerTests : IDisposable
     }
 
     [Fact]
+    public async Task FailedDownloadKeepsItsMessageAndRetryCompletesIt()
+    {
+        var available = false;
+        await using var server = await TestServer.StartAsync(app => app.MapGet("/late.bin", () =>
+            available ? Results.Bytes(Payload, "application/octet-stream") : Results.NotFound()));
+        var services = Services();
+        var item = Item(server.BaseUrl + "/late.bin");
+        services.Manager.Add(item, startNow: true);
+        await Finished(services, item, DownloadStatus.Failed);
+        Assert.Contains("HTTP 404", item.Message);
+
+        available = true;
+        services.Manager.Retry(item.Id);
+        await Finished(services, item);
+        Assert.Equal(Payload, File.ReadAllBytes(item.FinalPath!));
+    }
+
+    [Fact]
     public void RemoveAndMoveKeepTheListInBounds()
     {
         var services = Services();
