@@ -268,6 +268,28 @@ public partial class AddUrlWindow : Window
         catch (Exception ex) { Status("Could not start the torrent transfer. " + ex.Message, true); }
     }
 
+    /// <summary>
+    /// Asks what to do when fileName already exists in folder: replace it (overwrite), keep both
+    /// (fileName becomes a free name) or go back (false). The offer window asks the same way.
+    /// </summary>
+    internal static bool ConfirmExisting(Window owner, string folder, ref string? fileName, out bool overwrite)
+    {
+        overwrite = false;
+        // A null name skips the check.
+        if (fileName is not null && File.Exists(FileNameSanitizer.CombineInside(folder, fileName)))
+        {
+            var replace = MessageBox.Show(owner, $"\"{fileName}\" already exists in this folder.\n\n" +
+                "Yes — replace the existing file\nNo — keep both (save as a new name)\nCancel — go back",
+                "File already exists", MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.No);
+            // No is the default and keeps both files: UniquePath picks a free path and only its
+            // file-name part is kept.
+            if (replace == MessageBoxResult.Cancel) return false;
+            if (replace == MessageBoxResult.Yes) overwrite = true;
+            else fileName = Path.GetFileName(FileNameSanitizer.UniquePath(folder, fileName));
+        }
+        return true;
+    }
+
     private async Task SubmitAsync(bool start)
     {
         var rawUri = UrlBox.Text.Trim();
@@ -319,19 +341,7 @@ public partial class AddUrlWindow : Window
             ? (name.Length == 0 ? null : FileNameSanitizer.Sanitize(name.EndsWith(extension, StringComparison.OrdinalIgnoreCase) ? name : name + extension))
             : FileNameSanitizer.Sanitize(name.Length == 0 ? _probe?.SuggestedFileName ?? HttpHelpers.FileNameFromUri(uri!) : name);
 
-        var overwrite = false;
-        // A null name skips the check.
-        if (fileName is not null && File.Exists(FileNameSanitizer.CombineInside(folder, fileName)))
-        {
-            var replace = MessageBox.Show(this, $"\"{fileName}\" already exists in this folder.\n\n" +
-                "Yes — replace the existing file\nNo — keep both (save as a new name)\nCancel — go back",
-                "File already exists", MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.No);
-            // No is the default and keeps both files: UniquePath picks a free path and only its
-            // file-name part is kept.
-            if (replace == MessageBoxResult.Cancel) return;
-            if (replace == MessageBoxResult.Yes) overwrite = true;
-            else fileName = Path.GetFileName(FileNameSanitizer.UniquePath(folder, fileName));
-        }
+        if (!ConfirmExisting(this, folder, ref fileName, out var overwrite)) return;
 
         Result = new DownloadItem
         {

@@ -77,16 +77,7 @@ public partial class OfferWindow : Window
         var fileName = _videoPage
             ? (name.Length == 0 ? null : FileNameSanitizer.Sanitize(name.EndsWith(extension, StringComparison.OrdinalIgnoreCase) ? name : name + extension))
             : (name.Length == 0 ? null : FileNameSanitizer.Sanitize(name));
-        var overwrite = false;
-        if (fileName is not null && File.Exists(FileNameSanitizer.CombineInside(folder, fileName)))
-        {
-            var replace = MessageBox.Show(this, $"\"{fileName}\" already exists in this folder.\n\n" +
-                "Yes — replace the existing file\nNo — keep both (save as a new name)\nCancel — go back",
-                "File already exists", MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.No);
-            if (replace == MessageBoxResult.Cancel) return;
-            if (replace == MessageBoxResult.Yes) overwrite = true;
-            else fileName = Path.GetFileName(FileNameSanitizer.UniquePath(folder, fileName));
-        }
+        if (!AddUrlWindow.ConfirmExisting(this, folder, ref fileName, out var overwrite)) return;
 
         var item = new DownloadItem
         {
