@@ -233,7 +233,7 @@ public sealed class DownloadEngine
     /// Throws away all staged bytes and everything learned from the server, so the next pass probes
     /// and plans from scratch. RangesDisabled is set here but never cleared.
     /// </summary>
-    private void ResetProgress(DownloadItem item, bool disableRanges)
+    public void ResetProgress(DownloadItem item, bool disableRanges)
     {
         DeleteStaging(item);
         item.Segments = new List<Segment>();

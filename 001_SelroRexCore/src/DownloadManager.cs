@@ -231,14 +231,8 @@ public sealed class DownloadManager
     /// <summary>Deletes the staged data and forgets what it was, so a retry starts from scratch.</summary>
     void Discard(DownloadItem item)
     {
-        _engine.DeleteStaging(item);
-        item.Segments = new List<Segment>();
-        item.TotalSize = null;
-        item.ETag = null;
-        item.LastModified = null;
-        item.RangesSupported = false;
         item.Restarts = 0;
-        Interlocked.Exchange(ref item.LiveBytes, 0);
+        _engine.ResetProgress(item, disableRanges: false);
     }
 
     void Changed()
