@@ -81,10 +81,12 @@ public sealed class DownloadManager
         }
     });
 
-    /// <summary>Queues a failed or cancelled item again; a failed one resumes from its staged data.</summary>
+    /// <summary>Queues a failed or cancelled item again; a failed one resumes from its staged data,
+    /// with its restarts counted afresh so a file that kept changing can restart from zero.</summary>
     public void Retry(Guid id) => Act(id, (item, run) =>
     {
         if (run is not null || item.Status is not (DownloadStatus.Failed or DownloadStatus.Cancelled)) return;
+        item.Restarts = 0;
         item.Message = null;
         item.Status = DownloadStatus.Queued;
     });
@@ -108,7 +110,7 @@ public sealed class DownloadManager
 
     public void ConfirmInsecureHttp(Guid id) => Act(id, (item, run) =>
     {
-        if (run is not null || item.Status != DownloadStatus.NeedsConfirmation) return;
+        if (run is not null || item.Status != DownloadStatus.NeedsConfirmation || item.Confirmation != ConfirmationKind.InsecureHttp) return;
         item.AllowInsecureHttp = true;
         Requeue(item);
     });
@@ -117,7 +119,7 @@ public sealed class DownloadManager
     /// engine then finalizes the data it already staged.</summary>
     public void ResolveOverwrite(Guid id, bool overwrite) => Act(id, (item, run) =>
     {
-        if (run is not null || item.Status != DownloadStatus.NeedsConfirmation) return;
+        if (run is not null || item.Status != DownloadStatus.NeedsConfirmation || item.Confirmation != ConfirmationKind.Overwrite) return;
         if (overwrite) item.OverwriteConfirmed = true;
         else
         {

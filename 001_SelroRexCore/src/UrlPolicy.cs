@@ -13,7 +13,7 @@ public static class UrlPolicy
     /// <summary>Hosts whose pages yt-dlp extracts videos from; a subdomain counts as its host.</summary>
     static readonly string[] VideoSites =
     {
-        "youtube.com", "youtu.be", "vimeo.com", "dailymotion.com", "twitch.tv", "soundcloud.com",
+        "youtube.com", "youtu.be", "vimeo.com", "dailymotion.com", "twitch.tv",
     };
 
     /// <summary>Accepts a trimmed absolute http or https link with a host; otherwise error holds a

@@ -140,8 +140,11 @@ public static class NativeHostRegistration
             if (!File.Exists(beside))
                 throw new FileNotFoundException("This SelroRex build doesn't include the browser connector (SelroRexHost.exe).");
             // Unlike the embedded path, this copy is made on every call with no content
-            // comparison.
-            File.Copy(beside, HostExe, overwrite: true);
+            // comparison. The program beside the app is framework-dependent, so its companion
+            // files go with it or the copy can't start.
+            foreach (string file in new[] { "SelroRexHost.exe", "SelroRexHost.dll", "SelroRexHost.runtimeconfig.json",
+                         "SelroRexHost.deps.json", "SelroRex.Core.dll" })
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(HostDirectory, file), overwrite: true);
             return;
         }
 

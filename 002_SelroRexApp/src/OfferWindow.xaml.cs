@@ -59,6 +59,10 @@ public partial class OfferWindow : Window
         Close();
     }
 
+    /// <summary>IsCancel closes only a modal window; this one is shown with Show, so Cancel (or
+    /// Close after a refused check) closes it here and keeps the decision already made.</summary>
+    private void Cancel_Click(object sender, RoutedEventArgs e) => Close();
+
     private async void Start_Click(object sender, RoutedEventArgs e)
     {
         var folder = FolderBox.Text.Trim();

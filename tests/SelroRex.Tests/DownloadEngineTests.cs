@@ -54,8 +54,10 @@ public class DownloadEngineTests
     {
         var video = TestServer.Data(200_000);
         await using var server = await TestServer.StartAsync(app =>
-            app.MapGet("/media/clip.mp4", () => Results.Bytes(video, "video/mp4", enableRangeProcessing: true)),
-            TestServer.LocalCertificate());
+        {
+            app.MapGet("/media/clip.mp4", () => Results.Bytes(video, "video/mp4", enableRangeProcessing: true));
+            app.MapGet("/media/song.m4a", () => Results.Bytes(video, "audio/mp4", enableRangeProcessing: true));
+        }, TestServer.LocalCertificate());
         var item = new DownloadItem { Url = server.BaseUrl + "/media/clip.mp4", Directory = _target, VideoPage = true };
 
         await Engine().RunAsync(item, 4, CancellationToken.None);
@@ -63,6 +65,10 @@ public class DownloadEngineTests
         Assert.Equal(DownloadStatus.Completed, item.Status);
         Assert.Equal("clip.mp4", item.FileName);
         Assert.Equal(video, File.ReadAllBytes(Path.Combine(_target, "clip.mp4")));
+
+        var audio = new DownloadItem { Url = server.BaseUrl + "/media/song.m4a", Directory = _target, VideoPage = true, MediaOutput = MediaOutput.AudioM4a };
+        await Engine().RunAsync(audio, 4, CancellationToken.None);
+        Assert.Equal(video, File.ReadAllBytes(Path.Combine(_target, "song.m4a")));
 
         var missing = new DownloadItem { Url = server.BaseUrl + "/media/gone.mp4", Directory = _target, VideoPage = true };
         var failure = await Assert.ThrowsAsync<DownloadException>(() => Engine().RunAsync(missing, 4, CancellationToken.None));

@@ -5,6 +5,7 @@
  */
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Net.Http.Headers;
 using SelroRex.Core;
 
 namespace SelroRex.Tests;
@@ -113,18 +114,34 @@ public class DownloadManagerTests : IDisposable
     public async Task FailedDownloadKeepsItsMessageAndRetryCompletesIt()
     {
         var available = false;
-        await using var server = await TestServer.StartAsync(app => app.MapGet("/late.bin", () =>
-            available ? Results.Bytes(Payload, "application/octet-stream") : Results.NotFound()));
+        var version = 0;
+        // Large enough to be split, so each segment's range request checks the version.
+        var large = TestServer.Data(2 << 20);
+        await using var server = await TestServer.StartAsync(app =>
+        {
+            app.MapGet("/late.bin", () =>
+                available ? Results.Bytes(Payload, "application/octet-stream") : Results.NotFound());
+            // Another version on every request until the server is available, then one version.
+            app.MapGet("/changing.bin", () => Results.Bytes(large, "application/octet-stream", enableRangeProcessing: true,
+                entityTag: new EntityTagHeaderValue(available ? "\"stable\"" : $"\"v{Interlocked.Increment(ref version)}\"")));
+        });
         var services = Services();
         var item = Item(server.BaseUrl + "/late.bin");
+        var changing = Item(server.BaseUrl + "/changing.bin");
         services.Manager.Add(item, startNow: true);
+        services.Manager.Add(changing, startNow: true);
         await Finished(services, item, DownloadStatus.Failed);
+        await Finished(services, changing, DownloadStatus.Failed);
         Assert.Contains("HTTP 404", item.Message);
+        Assert.Contains("kept changing", changing.Message);
 
         available = true;
         services.Manager.Retry(item.Id);
+        services.Manager.Retry(changing.Id);
         await Finished(services, item);
+        await Finished(services, changing);
         Assert.Equal(Payload, File.ReadAllBytes(item.FinalPath!));
+        Assert.Equal(large, File.ReadAllBytes(changing.FinalPath!));
     }
 
     [Fact]
@@ -183,6 +200,9 @@ public class DownloadManagerTests : IDisposable
         services.Manager.Add(plain, startNow: true);
         await Finished(services, plain, DownloadStatus.NeedsConfirmation);
         Assert.Equal(ConfirmationKind.InsecureHttp, plain.Confirmation);
+        // "Keep both" is for an existing file, not for this wait.
+        services.Manager.ResolveOverwrite(plain.Id, overwrite: false);
+        Assert.Equal((DownloadStatus.NeedsConfirmation, (string?)null), (plain.Status, plain.FileName));
         services.Manager.ConfirmInsecureHttp(plain.Id);
         await Finished(services, plain);
 
