@@ -7,6 +7,7 @@ namespace SelroRex.Core;
 /// <summary>The data folder and the files in it.</summary>
 public static class AppPaths
 {
+    /// <summary>LocalApplicationData/SelroRex, read from the environment each time.</summary>
     public static string DataDirectory =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelroRex");
 

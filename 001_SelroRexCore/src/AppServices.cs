@@ -8,10 +8,13 @@ namespace SelroRex.Core;
 /// <summary>The application's shared services.</summary>
 public sealed class AppServices
 {
-    readonly string _settingsFile;
+    private readonly string _settingsFile;
 
+    /// <summary>The settings as last loaded or saved, already normalized.</summary>
     public AppSettings Settings { get; private set; }
+    /// <summary>The one client for the Add URL check, the browser probe and the engine.</summary>
     public HttpClient Http { get; }
+    /// <summary>The download list, read back from the data folder.</summary>
     public DownloadManager Manager { get; }
 
     public AppServices()
@@ -35,7 +38,7 @@ public sealed class AppServices
 
     /// <summary>Pulls values into range; an empty folder becomes the user's Downloads folder, so the
     /// Add URL dialog opens with a usable one.</summary>
-    static AppSettings Prepare(AppSettings settings)
+    private static AppSettings Prepare(AppSettings settings)
     {
         settings.Normalize();
         if (string.IsNullOrWhiteSpace(settings.DefaultDirectory))

@@ -8,7 +8,7 @@ namespace SelroRex.Core;
 /// <summary>Free space and volume checks for the staging and destination folders.</summary>
 public static class DiskSpace
 {
-    const int ErrorHandleDiskFull = 39, ErrorDiskFull = 112, Enospc = 28;
+    private const int ErrorHandleDiskFull = 39, ErrorDiskFull = 112, Enospc = 28;
 
     /// <summary>Free bytes on the drive holding path (which may not exist yet); null when unknown.</summary>
     public static long? FreeBytes(string path)
@@ -24,6 +24,7 @@ public static class DiskSpace
         }
     }
 
+    /// <summary>True when both paths lie on the same drive or mount; false when that can't be told.</summary>
     public static bool SameVolume(string a, string b)
     {
         try
@@ -36,12 +37,15 @@ public static class DiskSpace
         }
     }
 
+    /// <summary>True for a full disk: on Windows the Win32 codes ERROR_HANDLE_DISK_FULL (39) and
+    /// ERROR_DISK_FULL (112) in the low word of the HResult, elsewhere ENOSPC (28), which .NET
+    /// passes on as the HResult.</summary>
     public static bool IsDiskFull(IOException ex) =>
         OperatingSystem.IsWindows()
             ? (ex.HResult & 0xFFFF) is ErrorHandleDiskFull or ErrorDiskFull
             : ex.HResult == Enospc;
 
-    static string? ExistingAncestor(string path)
+    private static string? ExistingAncestor(string path)
     {
         for (var dir = Path.GetFullPath(path); dir is not null; dir = Path.GetDirectoryName(dir))
             if (Directory.Exists(dir)) return dir;
@@ -49,7 +53,7 @@ public static class DiskSpace
     }
 
     /// <summary>The mount point or drive root holding path: the longest one that contains it.</summary>
-    static string VolumeOf(string path)
+    private static string VolumeOf(string path)
     {
         var full = Path.GetFullPath(path);
         return DriveInfo.GetDrives()

@@ -12,9 +12,9 @@ namespace SelroRex.Core;
 public sealed class DownloadManager
 {
     /// <summary>Why a running download was asked to stop, which decides how it ends.</summary>
-    enum StopReason { None, Pause, Cancel, Remove, Shutdown }
+    private enum StopReason { None, Pause, Cancel, Remove, Shutdown }
 
-    sealed class Run
+    private sealed class Run
     {
         public readonly CancellationTokenSource Cts = new();
         public StopReason Stop;
@@ -22,16 +22,16 @@ public sealed class DownloadManager
         public long LastBytes;
     }
 
-    readonly DownloadEngine _engine;
-    readonly Func<AppSettings> _settings;
-    readonly string _listFile;
-    readonly object _gate = new();
-    readonly object _saveGate = new();
-    readonly List<DownloadItem> _items;
-    readonly Dictionary<Guid, Run> _running = new();
-    readonly Timer _speedTimer;
-    DateTime _lastSample = DateTime.UtcNow;
-    bool _stopping;
+    private readonly DownloadEngine _engine;
+    private readonly Func<AppSettings> _settings;
+    private readonly string _listFile;
+    private readonly object _gate = new();
+    private readonly object _saveGate = new();
+    private readonly List<DownloadItem> _items;
+    private readonly Dictionary<Guid, Run> _running = new();
+    private readonly Timer _speedTimer;
+    private DateTime _lastSample = DateTime.UtcNow;
+    private bool _stopping;
 
     /// <param name="engine">Builds the engine, given the callback that saves an item.</param>
     /// <param name="settings">Read each time the queue starts downloads, so saved settings apply at once.</param>
@@ -43,7 +43,7 @@ public sealed class DownloadManager
         _listFile = listFile;
         _items = JsonFiles.Read<List<DownloadItem>>(listFile) ?? new();
         // A download that was running when the app closed goes back into the queue.
-        foreach (var item in _items.Where(i => i.IsActive || i.Status == DownloadStatus.Verifying))
+        foreach (var item in _items.Where(i => i.IsActive))
             item.Status = DownloadStatus.Queued;
         _speedTimer = new Timer(_ => SampleSpeed(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
         Pump();
@@ -52,6 +52,7 @@ public sealed class DownloadManager
     /// <summary>A snapshot of the items in queue order, safe to read while downloads run.</summary>
     public IReadOnlyList<DownloadItem> Items { get { lock (_gate) return _items.ToList(); } }
 
+    /// <summary>Appends the item to the list, Queued when startNow, otherwise Paused.</summary>
     public void Add(DownloadItem item, bool startNow)
     {
         item.Status = startNow ? DownloadStatus.Queued : DownloadStatus.Paused;
@@ -59,12 +60,14 @@ public sealed class DownloadManager
         Changed();
     }
 
+    /// <summary>Stops a running item, keeping its data, or holds back a queued one.</summary>
     public void Pause(Guid id) => Act(id, (item, run) =>
     {
         if (run is not null) Stop(run, StopReason.Pause);
         else if (item.Status == DownloadStatus.Queued) item.Status = DownloadStatus.Paused;
     });
 
+    /// <summary>Queues a paused item again; it continues from its kept data.</summary>
     public void Resume(Guid id) => Act(id, (item, run) =>
     {
         if (run is null && item.Status == DownloadStatus.Paused) item.Status = DownloadStatus.Queued;
@@ -108,6 +111,7 @@ public sealed class DownloadManager
         _items.Insert(target, item);
     });
 
+    /// <summary>Allows plain HTTP for an item that waits for that consent, and queues it again.</summary>
     public void ConfirmInsecureHttp(Guid id) => Act(id, (item, run) =>
     {
         if (run is not null || item.Status != DownloadStatus.NeedsConfirmation || item.Confirmation != ConfirmationKind.InsecureHttp) return;
@@ -165,7 +169,7 @@ public sealed class DownloadManager
         Save();
     }
 
-    async Task RunAsync(DownloadItem item, Run run, int connections)
+    private async Task RunAsync(DownloadItem item, Run run, int connections)
     {
         try
         {
@@ -206,7 +210,7 @@ public sealed class DownloadManager
     }
 
     /// <summary>Finds the item, applies a command under the list's lock, then saves and pumps.</summary>
-    void Act(Guid id, Action<DownloadItem, Run?> command)
+    private void Act(Guid id, Action<DownloadItem, Run?> command)
     {
         lock (_gate)
         {
@@ -217,13 +221,13 @@ public sealed class DownloadManager
         Changed();
     }
 
-    static void Stop(Run run, StopReason reason)
+    private static void Stop(Run run, StopReason reason)
     {
         run.Stop = reason;
         run.Cts.Cancel();
     }
 
-    static void Requeue(DownloadItem item)
+    private static void Requeue(DownloadItem item)
     {
         item.Confirmation = ConfirmationKind.None;
         item.Message = null;
@@ -231,19 +235,19 @@ public sealed class DownloadManager
     }
 
     /// <summary>Deletes the staged data and forgets what it was, so a retry starts from scratch.</summary>
-    void Discard(DownloadItem item)
+    private void Discard(DownloadItem item)
     {
         item.Restarts = 0;
         _engine.ResetProgress(item, disableRanges: false);
     }
 
-    void Changed()
+    private void Changed()
     {
         Save();
         Pump();
     }
 
-    void Save()
+    private void Save()
     {
         try
         {
@@ -257,7 +261,7 @@ public sealed class DownloadManager
     }
 
     /// <summary>Speed from committed plus live bytes since the last sample; ETA from what is left.</summary>
-    void SampleSpeed()
+    private void SampleSpeed()
     {
         var now = DateTime.UtcNow;
         var seconds = (now - _lastSample).TotalSeconds;

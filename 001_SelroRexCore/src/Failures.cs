@@ -28,6 +28,7 @@ public enum FailureKind
 /// <summary>A download failure with a message written for the user.</summary>
 public sealed class DownloadException : Exception
 {
+    /// <summary>What kind of failure it is, which decides whether the engine retries or restarts.</summary>
     public FailureKind Kind { get; }
 
     public DownloadException(FailureKind kind, string message, Exception? inner = null)

@@ -9,8 +9,9 @@ namespace SelroRex.Core;
 /// <summary>Sizes and speeds as text for people.</summary>
 public static class Format
 {
-    static readonly string[] Units = { "B", "KB", "MB", "GB", "TB" };
+    private static readonly string[] Units = { "B", "KB", "MB", "GB", "TB" };
 
+    /// <summary>A size such as "512 B", "1.5 MB" or "120 GB".</summary>
     public static string Bytes(long bytes)
     {
         double value = bytes;
@@ -26,5 +27,6 @@ public static class Format
         return $"{text} {Units[unit]}";
     }
 
+    /// <summary>A speed such as "1.5 MB/s".</summary>
     public static string Speed(double bytesPerSecond) => Bytes((long)bytesPerSecond) + "/s";
 }

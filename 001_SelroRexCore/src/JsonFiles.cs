@@ -18,6 +18,7 @@ public static class JsonFiles
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
     };
 
+    /// <summary>The file's content, or null when it is missing or can't be read.</summary>
     public static T? Read<T>(string path) where T : class
     {
         try
@@ -32,6 +33,7 @@ public static class JsonFiles
         }
     }
 
+    /// <summary>Writes value to a temporary file, then moves it over path.</summary>
     public static void WriteAtomic<T>(string path, T value)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

@@ -7,13 +7,16 @@ namespace SelroRex.Core;
 /// <summary>The application log.</summary>
 public static class Log
 {
-    static readonly object Gate = new();
+    private static readonly object Gate = new();
 
+    /// <summary>Records something that went as expected.</summary>
     public static void Info(string message) => Write("INFO", message);
+    /// <summary>Records a problem SelroRex worked around or reported to the user.</summary>
     public static void Warn(string message) => Write("WARN", message);
+    /// <summary>Records a failure that ended what was being done.</summary>
     public static void Error(string message) => Write("ERROR", message);
 
-    static void Write(string level, string message)
+    private static void Write(string level, string message)
     {
         try
         {

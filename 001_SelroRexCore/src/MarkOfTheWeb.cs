@@ -9,12 +9,14 @@ namespace SelroRex.Core;
 /// <summary>Applies the mark of the web to a finished file.</summary>
 public interface IMarkOfTheWeb
 {
+    /// <summary>Marks the file at path as downloaded from url, found on the referrer's page.</summary>
     void Apply(string path, string url, string? referrer);
 }
 
 /// <summary>Writes the Zone.Identifier stream; a failure is logged, never thrown.</summary>
 public sealed class MarkOfTheWeb : IMarkOfTheWeb
 {
+    /// <summary>Writes the Internet zone, the referrer when there is one and the link.</summary>
     public void Apply(string path, string url, string? referrer)
     {
         try

@@ -11,7 +11,7 @@ namespace SelroRex.Core;
 public static class UrlPolicy
 {
     /// <summary>Hosts whose pages yt-dlp extracts videos from; a subdomain counts as its host.</summary>
-    static readonly string[] VideoSites =
+    private static readonly string[] VideoSites =
     {
         "youtube.com", "youtu.be", "vimeo.com", "dailymotion.com", "twitch.tv",
     };
@@ -39,9 +39,11 @@ public static class UrlPolicy
         return false;
     }
 
+    /// <summary>True for an absolute http or https link.</summary>
     public static bool IsAllowedScheme(Uri uri) =>
         uri.IsAbsoluteUri && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
 
+    /// <summary>True for plain HTTP, which needs the user's consent.</summary>
     public static bool IsInsecure(Uri uri) => uri.Scheme == Uri.UriSchemeHttp;
 
     /// <summary>The link without user info, query and fragment, so a token in it never reaches the
@@ -62,6 +64,7 @@ public static class UrlPolicy
             ? uri.GetComponents(UriComponents.SchemeAndServer | UriComponents.PathAndQuery, UriFormat.UriEscaped)
             : url;
 
+    /// <summary>True when the link is on one of the video sites or a subdomain of one.</summary>
     public static bool IsKnownVideoSite(Uri uri)
     {
         var host = uri.IdnHost.ToLowerInvariant();

@@ -9,6 +9,7 @@ using SelroRex.Core;
 
 namespace SelroRex.App;
 
+/// <summary>The desktop program: the connector's command line, or the main window.</summary>
 public partial class App : Application
 {
     private AppServices? _services;

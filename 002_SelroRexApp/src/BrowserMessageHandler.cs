@@ -32,6 +32,7 @@ public sealed class BrowserMessageHandler
         _prompt = prompt;
     }
 
+    /// <summary>The reply to one message from the connector, after the origin and shape checks.</summary>
     public async Task<IpcResult> HandleAsync(string origin, JsonNode? message, CancellationToken gone)
     {
         if (!NativeProtocol.IsAllowedOrigin(origin))

@@ -6,6 +6,7 @@ using System.Windows;
 
 namespace SelroRex.App;
 
+/// <summary>The about box, with the program's version.</summary>
 public partial class InfoWindow : Window
 {
     public InfoWindow()

@@ -9,6 +9,7 @@ using SelroRex.Core;
 
 namespace SelroRex.App;
 
+/// <summary>What the main window's grid shows of one download.</summary>
 public sealed class ItemViewModel : INotifyPropertyChanged
 {
     public ItemViewModel(Guid id) => Id = id;
@@ -17,9 +18,11 @@ public sealed class ItemViewModel : INotifyPropertyChanged
 
     public Guid Id { get; }
     public string Name { get; private set; } = "";
+    /// <summary>The status as the window's buttons understand it.</summary>
     public DownloadStatus State { get; private set; }
     public string? FinalPath { get; private set; }
 
+    /// <summary>Copies the item's values, raising a change for each one that moved.</summary>
     public void Update(DownloadItem item)
     {
         Set(Name, item.DisplayName, v => Name = v, nameof(Name));
@@ -27,7 +30,7 @@ public sealed class ItemViewModel : INotifyPropertyChanged
         Set(FinalPath, item.FinalPath, v => FinalPath = v, nameof(FinalPath));
     }
 
-    static DownloadStatus StateOf(DownloadItem item) => item.Status switch
+    private static DownloadStatus StateOf(DownloadItem item) => item.Status switch
     {
         DownloadStatus.NeedsConfirmation => item.Confirmation == ConfirmationKind.Overwrite
             ? DownloadStatus.WaitingForOverwrite : DownloadStatus.WaitingForHttpConfirmation,
@@ -35,7 +38,7 @@ public sealed class ItemViewModel : INotifyPropertyChanged
         var status => status,
     };
 
-    void Set<T>(T current, T value, Action<T> assign, string name)
+    private void Set<T>(T current, T value, Action<T> assign, string name)
     {
         if (EqualityComparer<T>.Default.Equals(current, value)) return;
         assign(value);

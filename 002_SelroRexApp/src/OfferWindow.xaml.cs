@@ -10,6 +10,7 @@ using SelroRex.Core;
 
 namespace SelroRex.App;
 
+/// <summary>Offers a download from the browser to SelroRex.</summary>
 public partial class OfferWindow : Window
 {
     private readonly AppServices _services;
@@ -17,6 +18,7 @@ public partial class OfferWindow : Window
     private readonly Func<DownloadItem, Task<string?>> _check;
     private readonly bool _videoPage;
 
+    /// <summary>The user's answer; Cancel until they give another.</summary>
     public OfferDecision Decision { get; private set; } = new(OfferChoice.Cancel);
 
     public OfferWindow(AppServices services, OfferRequest request, Func<DownloadItem, Task<string?>> check)

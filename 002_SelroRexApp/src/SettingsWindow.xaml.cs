@@ -8,6 +8,7 @@ using SelroRex.Core;
 
 namespace SelroRex.App;
 
+/// <summary>Edits the user's settings.</summary>
 public partial class SettingsWindow : Window
 {
     private readonly AppServices _services;

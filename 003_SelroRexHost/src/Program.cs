@@ -12,16 +12,19 @@ using SelroRex.Core;
 
 namespace SelroRex.Host;
 
+/// <summary>The browser connector.</summary>
 public static class Program
 {
     /// <summary>How long the app gets to start and open its pipe.</summary>
-    static readonly TimeSpan StartWait = TimeSpan.FromSeconds(10);
-    static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan StartWait = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(1);
 
-    static readonly SemaphoreSlim WriteGate = new(1, 1);
+    private static readonly SemaphoreSlim WriteGate = new(1, 1);
     /// <summary>The app is started at most once per connector, however many messages wait for it.</summary>
-    static readonly Lazy<bool> AppStarted = new(StartApp);
+    private static readonly Lazy<bool> AppStarted = new(StartApp);
 
+    /// <summary>Serves the browser's messages until it closes standard input; 1 for a caller that
+    /// isn't allowed or a broken frame.</summary>
     public static async Task<int> Main(string[] args)
     {
         var origin = args.FirstOrDefault() ?? "";
@@ -54,7 +57,7 @@ public static class Program
         }
     }
 
-    static async Task ServeAsync(string origin, string frame, Stream output)
+    private static async Task ServeAsync(string origin, string frame, Stream output)
     {
         string reply;
         try
@@ -76,7 +79,7 @@ public static class Program
     }
 
     /// <summary>One exchange with the app; null when it can't be reached.</summary>
-    static async Task<string?> ExchangeAsync(string envelope)
+    private static async Task<string?> ExchangeAsync(string envelope)
     {
         var reply = await Ipc.RequestAsync(NativeProtocol.PipeName, envelope, ConnectTimeout, CancellationToken.None).ConfigureAwait(false);
         if (reply is not null || !AppStarted.Value) return reply;
@@ -89,7 +92,7 @@ public static class Program
         return reply;
     }
 
-    static bool StartApp()
+    private static bool StartApp()
     {
         try
         {
@@ -107,7 +110,7 @@ public static class Program
     }
 
     /// <summary>A refusal, with the request id when one could be read.</summary>
-    static string Error(string frame, string error)
+    private static string Error(string frame, string error)
     {
         string? requestId = null;
         try
@@ -118,7 +121,7 @@ public static class Program
         return requestId is null ? new JsonObject { ["error"] = error }.ToJsonString() : NativeProtocol.Reply(requestId, new { error });
     }
 
-    static async Task WriteAsync(Stream output, string json)
+    private static async Task WriteAsync(Stream output, string json)
     {
         await WriteGate.WaitAsync().ConfigureAwait(false);
         try { await NativeProtocol.WriteFrameAsync(output, json).ConfigureAwait(false); }
