@@ -114,7 +114,7 @@ public sealed class DownloadManager
     /// <summary>Allows plain HTTP for an item that waits for that consent, and queues it again.</summary>
     public void ConfirmInsecureHttp(Guid id) => Act(id, (item, run) =>
     {
-        if (run is not null || item.Status != DownloadStatus.NeedsConfirmation || item.Confirmation != ConfirmationKind.InsecureHttp) return;
+        if (!WaitsFor(item, run, ConfirmationKind.InsecureHttp)) return;
         item.AllowInsecureHttp = true;
         Requeue(item);
     });
@@ -123,7 +123,7 @@ public sealed class DownloadManager
     /// engine then finalizes the data it already staged.</summary>
     public void ResolveOverwrite(Guid id, bool overwrite) => Act(id, (item, run) =>
     {
-        if (run is not null || item.Status != DownloadStatus.NeedsConfirmation || item.Confirmation != ConfirmationKind.Overwrite) return;
+        if (!WaitsFor(item, run, ConfirmationKind.Overwrite)) return;
         if (overwrite) item.OverwriteConfirmed = true;
         else
         {
@@ -226,6 +226,10 @@ public sealed class DownloadManager
         run.Stop = reason;
         run.Cts.Cancel();
     }
+
+    /// <summary>True when the item is stopped and waits for this kind of confirmation.</summary>
+    private static bool WaitsFor(DownloadItem item, Run? run, ConfirmationKind kind) =>
+        run is null && item.Status == DownloadStatus.NeedsConfirmation && item.Confirmation == kind;
 
     private static void Requeue(DownloadItem item)
     {
