@@ -348,8 +348,10 @@ public sealed class DownloadEngine
                 // segments, empty for one.
                 if (item.Segments.Count > 1 && item.TotalSize is { } expected)
                     create.SetLength(expected);
-                actual = create.Length;
             }
+            // None of the recorded bytes survived, whatever length the new file was given, so every
+            // count clamps to zero below.
+            actual = 0;
         }
 
         // Works on copies, so the original records stay untouched until the whole clamped set

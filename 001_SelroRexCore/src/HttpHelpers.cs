@@ -334,10 +334,11 @@ public static partial class HttpHelpers
         {
             // A UTF-8 name read as Latin-1 shows é as two characters; turning it back into Latin-1
             // bytes and decoding them as UTF-8 restores é. ASCII decodes unchanged, and invalid
-            // UTF-8 throws into the empty catch, which keeps name.
+            // UTF-8 throws into the empty catch, which keeps name. A name with characters beyond
+            // Latin-1 was not read as Latin-1, and its bytes would turn them into question marks.
             var bytes = Encoding.Latin1.GetBytes(name);
             var utf8 = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true).GetString(bytes);
-            if (utf8 != name) return utf8;
+            if (utf8 != name && name.All(c => c <= '\u00FF')) return utf8;
         }
         catch
         {

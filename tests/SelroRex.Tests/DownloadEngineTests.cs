@@ -141,6 +141,27 @@ public class DownloadEngineTests
         Assert.Equal(DownloadStatus.Completed, item.Status);
         Assert.Equal(new[] { $"bytes=1000-{Payload.Length - 1}" }, ranges);
         Assert.Equal(Payload, File.ReadAllBytes(item.FinalPath!));
+
+        // A record of two segments whose staged file was deleted: nothing of it is on disk, so both
+        // segments are read again from their starts.
+        ranges.Clear();
+        var lost = Item(server.BaseUrl + "/f.bin");
+        lost.FileName = "lost.bin";
+        lost.TotalSize = Payload.Length;
+        lost.ETag = "\"v1\"";
+        lost.RangesSupported = true;
+        int half = Payload.Length / 2;
+        lost.Segments = new()
+        {
+            new Segment { Start = 0, End = half - 1, Downloaded = 1000 },
+            new Segment { Start = half, End = Payload.Length - 1, Downloaded = 2000 },
+        };
+
+        await engine.RunAsync(lost, 4, CancellationToken.None);
+
+        Assert.Equal(DownloadStatus.Completed, lost.Status);
+        Assert.Equal(new[] { $"bytes=0-{half - 1}", $"bytes={half}-{Payload.Length - 1}" }, ranges.Order());
+        Assert.Equal(Payload, File.ReadAllBytes(lost.FinalPath!));
     }
 
     [Fact]
