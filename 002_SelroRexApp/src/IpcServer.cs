@@ -95,10 +95,12 @@ public sealed class IpcServer
                     _ = Task.Run(async () =>
                     {
                         var probe = new byte[1];
-                        // Reads until end of stream or an error, then cancels the handler's token.
+                        // Reads until end of stream or an error, then cancels the handler's token,
+                        // unless the exchange has already ended and disposed it.
                         try { while (await pipe.ReadAsync(probe, gone.Token).ConfigureAwait(false) > 0) { } }
                         catch { }
-                        gone.Cancel();
+                        try { gone.Cancel(); }
+                        catch (ObjectDisposedException) { }
                     });
 
                     res = await _handler(origin, req?["message"], gone.Token).ConfigureAwait(false);

@@ -144,7 +144,18 @@ public static class NativeHostRegistration
             // files go with it or the copy can't start.
             foreach (string file in new[] { "SelroRexHost.exe", "SelroRexHost.dll", "SelroRexHost.runtimeconfig.json",
                          "SelroRexHost.deps.json", "SelroRex.Core.dll" })
-                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(HostDirectory, file), overwrite: true);
+            {
+                string source = Path.Combine(AppContext.BaseDirectory, file), target = Path.Combine(HostDirectory, file);
+                try { File.Copy(source, target, overwrite: true); }
+                catch (IOException)
+                {
+                    // A connector some browser still runs keeps its files locked; move them aside
+                    // as below.
+                    try { File.Delete(target + ".old"); } catch { }
+                    File.Move(target, target + ".old");
+                    File.Copy(source, target);
+                }
+            }
             return;
         }
 
