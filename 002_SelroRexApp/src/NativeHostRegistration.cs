@@ -147,10 +147,10 @@ public static class NativeHostRegistration
             {
                 string source = Path.Combine(AppContext.BaseDirectory, file), target = Path.Combine(HostDirectory, file);
                 try { File.Copy(source, target, overwrite: true); }
-                catch (IOException)
+                catch (IOException ex) when (ex is not FileNotFoundException)
                 {
                     // A connector some browser still runs keeps its files locked; move them aside
-                    // as below.
+                    // as below. A file missing beside the app fails as it is, with nothing moved.
                     try { File.Delete(target + ".old"); } catch { }
                     File.Move(target, target + ".old");
                     File.Copy(source, target);
