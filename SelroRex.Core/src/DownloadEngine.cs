@@ -410,7 +410,7 @@ public sealed class DownloadEngine
             throw new DownloadException(FailureKind.DiskFull,
                 $"Not enough disk space. This download needs {Format.Bytes(remaining)} more, but only " +
                 $"{Format.Bytes(sf)} is free on the drive SelroRex uses for partial files. Free up " +
-                $"space and choose Retry.");
+                "space and choose Retry.");
         // On another volume the move writes a full copy, so the destination needs the whole file;
         // on the same volume the staging check covers both.
         if (!sameVolume && destFree is { } df && df < total + headroom)
@@ -425,7 +425,7 @@ public sealed class DownloadEngine
     {
         // Linked to the caller's token so a failing worker can cancel its siblings without
         // cancelling the caller.
-        using var sync = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        using var stopWorkers = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var failures = new List<Exception>();
 
         var workers = new List<Task>();
@@ -439,11 +439,11 @@ public sealed class DownloadEngine
             // every failure is recorded.
             workers.Add(Task.Run(async () =>
             {
-                try { await RunSegmentAsync(item, uri, seg, sync.Token).ConfigureAwait(false); }
+                try { await RunSegmentAsync(item, uri, seg, stopWorkers.Token).ConfigureAwait(false); }
                 catch (Exception ex)
                 {
                     lock (failures) failures.Add(ex);
-                    sync.Cancel(); // one broken connection stops its siblings promptly
+                    stopWorkers.Cancel(); // one broken connection stops its siblings promptly
                 }
             }, CancellationToken.None));
         }
@@ -472,8 +472,8 @@ public sealed class DownloadEngine
             }).FirstOrDefault() is { } first)
                 throw first;
 
-            // Siblings stopped by sync.Cancel record OperationCanceledException; those are skipped
-            // so the real cause is reported, wrapped as Fatal.
+            // Siblings stopped by stopWorkers.Cancel record OperationCanceledException; those are
+            // skipped so the real cause is reported, wrapped as Fatal.
             if (failures.FirstOrDefault(e => e is not OperationCanceledException) is { } other)
             {
                 throw new DownloadException(FailureKind.Fatal, "Unexpected error: " + other.Message, other);

@@ -23,7 +23,7 @@ public static class HandoffEvaluator
         // redirect status, leaves the download with the browser.
         if (probe.Status is not (System.Net.HttpStatusCode.OK or System.Net.HttpStatusCode.PartialContent))
             return (HandoffVerdict.KeepInBrowser,
-                $"The server didn't return the file to SelroRex.");
+                "The server didn't return the file to SelroRex.");
 
         // The comparison is exact and case-sensitive, so a type with parameters or in upper case
         // does not count as HTML.

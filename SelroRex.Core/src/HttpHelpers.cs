@@ -183,11 +183,11 @@ public static partial class HttpHelpers
             401 or 407 => new DownloadException(FailureKind.Expired,
                 $"The server requires sign-in (HTTP {code}). SelroRex doesn't use your browser's sign-in, so download this file in the browser."),
             403 => new DownloadException(FailureKind.Expired,
-                $"The server refused access (HTTP 403). The link may have expired or may need your browser session. Get a fresh link and choose Retry."),
+                "The server refused access (HTTP 403). The link may have expired or may need your browser session. Get a fresh link and choose Retry."),
             404 => new DownloadException(FailureKind.Expired,
-                $"The file wasn't found (HTTP 404). The link may be wrong or expired."),
+                "The file wasn't found (HTTP 404). The link may be wrong or expired."),
             410 => new DownloadException(FailureKind.Expired,
-                $"The link has expired (HTTP 410). Get a fresh link from the website."),
+                "The link has expired (HTTP 410). Get a fresh link from the website."),
             402 or 405 or 406 or 409 => new DownloadException(FailureKind.Fatal,
                 $"The server answered with HTTP {code} {resp.ReasonPhrase}."),
             408 or 425 or 429 => new DownloadException(FailureKind.Retryable,
@@ -230,7 +230,7 @@ public static partial class HttpHelpers
     /// range support are chosen by status. Any 2xx other than 200 or a requested 206 is Fatal, and
     /// the webpage check runs only after these status checks pass.
     /// </summary>
-    static ProbeResult Describe(HttpResponseMessage resp, Uri finalUri, int redirects, bool rangeRequested)
+    private static ProbeResult Describe(HttpResponseMessage resp, Uri finalUri, int redirects, bool rangeRequested)
     {
         if (!resp.IsSuccessStatusCode)
             throw StatusError(resp);

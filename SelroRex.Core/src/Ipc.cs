@@ -24,7 +24,7 @@ public static class Ipc
     /// throwOnInvalidBytes makes a line with malformed UTF-8 throw instead of decoding with
     /// replacement characters.
     /// </summary>
-    static readonly UTF8Encoding Utf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
+    private static readonly UTF8Encoding Utf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
 
     /// <summary>Read one LF-terminated UTF-8 line. Returns null on a clean EOF between messages.
     /// Decodes only after the newline so a multibyte character can never straddle a chunk boundary.</summary>

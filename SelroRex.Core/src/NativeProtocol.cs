@@ -48,13 +48,12 @@ public static partial class NativeProtocol
         var header = new byte[4];
         // ReadExactAsync returns false only when the stream ends before the first byte, so a clean
         // close gives null and a partial header throws.
-        var headerRead = await ReadExactAsync(input, header, ct);
-        if (!headerRead) return null;
+        if (!await ReadExactAsync(input, header, ct)) return null;
         // For example, the header bytes 10 00 00 00 give a size of 16.
         var size = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(header);
         // The size is checked before the body buffer is allocated, so a bad header never leads to
         // a buffer over 64 KiB; empty frames are refused as well.
-        if (size == 0 || size > NativeProtocol.MaxMessageBytes)
+        if (size == 0 || size > MaxMessageBytes)
             throw new InvalidDataException($"Message size {size} is outside the allowed range.");
         var body = new byte[size];
         if (!await ReadExactAsync(input, body, ct)) throw new EndOfStreamException("Truncated message.");
@@ -201,7 +200,7 @@ public static partial class NativeProtocol
                      !UrlPolicy.IsKnownVideoSite(offerUrl)))
                     throw new InvalidDataException("Invalid video page URL.");
                 // finalUrl is optional, but when present it must pass the same parse as url.
-                if (msg.FinalUrl is not null && !UrlPolicy.TryParse(msg.FinalUrl, out var fin, out _))
+                if (msg.FinalUrl is not null && !UrlPolicy.TryParse(msg.FinalUrl, out _, out _))
                     throw new InvalidDataException("Invalid finalUrl.");
                 break;
             // These messages act on an earlier offer, so they must carry its token.
@@ -272,16 +271,16 @@ public static partial class NativeProtocol
         get
         {
             // An override from SELROREX_PIPE is only used when it sticks to letters, digits, '-' and '.'.
-            var dev = Environment.GetEnvironmentVariable("SELROREX_PIPE");
+            var configured = Environment.GetEnvironmentVariable("SELROREX_PIPE");
             // An empty override, or one containing other characters such as '\\', is ignored and
             // the hashed name is used.
-            if (!string.IsNullOrEmpty(dev) &&
-                dev.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.'))
-                return dev;
+            if (!string.IsNullOrEmpty(configured) &&
+                configured.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.'))
+                return configured;
             // Domain and user names are hashed rather than concatenated into the pipe name.
-            var sid = Environment.UserDomainName + "\\" + Environment.UserName;
+            var account = Environment.UserDomainName + "\\" + Environment.UserName;
             var hash = Convert.ToHexString(
-                System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(sid)))[..16];
+                System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(account)))[..16];
             return "SelroRex.Ipc." + hash;
         }
     }
