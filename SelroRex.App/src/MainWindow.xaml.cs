@@ -182,7 +182,7 @@ namespace SelroRex.App
             UpBtn.IsEnabled = DownBtn.IsEnabled = vm != null;
             // The file's existence is checked on every tick, so the button turns off if the file
             // is deleted.
-            FolderBtn.IsEnabled = vm?.FinalPath != null && System.IO.File.Exists(vm.FinalPath);
+            FolderBtn.IsEnabled = vm?.FinalPath != null && File.Exists(vm.FinalPath);
         }
 
         private void Grid_SelectionChanged(object sender, SelectionChangedEventArgs e) => UpdateButtons();
@@ -226,7 +226,7 @@ namespace SelroRex.App
                 // is disposed only to free its handle.
                 Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true })?.Dispose();
             }
-            catch (System.ComponentModel.Win32Exception)
+            catch (Win32Exception)
             {
                 MessageBox.Show(this, "Open https://www.vendor.example/ in your browser.",
                     "OBROVIK", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -26,8 +26,8 @@ public static class NativeHostRegistration
     /// <summary>Chromium-based browsers, by id, label and registry key.</summary>
     public static readonly (string Id, string Label, string RegKey)[] Browsers =
     {
-        ("chrome", "Google Chrome", @"Software\Google\Chrome\NativeMessagingHosts\com.selrorex.host"),
-        ("edge", "Microsoft Edge", @"Software\Microsoft\Edge\NativeMessagingHosts\com.selrorex.host"),
+        ("chrome", "Google Chrome", @"Software\Google\Chrome\NativeMessagingHosts\" + NativeProtocol.HostName),
+        ("edge", "Microsoft Edge", @"Software\Microsoft\Edge\NativeMessagingHosts\" + NativeProtocol.HostName),
     };
 
     /// <summary>
@@ -43,7 +43,7 @@ public static class NativeHostRegistration
     /// Both paths are recomputed on each access from AppPaths.DataDirectory, so Register, Check and
     /// Unregister always agree on the same locations.
     /// </summary>
-    public static string ManifestPath => Path.Combine(HostDirectory, "com.selrorex.host.json");
+    public static string ManifestPath => Path.Combine(HostDirectory, NativeProtocol.HostName + ".json");
 
     /// <summary>
     /// Returns a process exit code: 0 on success, 1 after logging the message of any exception
@@ -96,7 +96,7 @@ public static class NativeHostRegistration
         // NativeProtocol.AllowedOrigins, which Check later requires to be fully present.
         var manifest = new JsonObject
         {
-            ["name"] = "com.selrorex.host",
+            ["name"] = NativeProtocol.HostName,
             ["description"] = "SelroRex download manager",
             ["path"] = HostExe,
             ["type"] = "stdio",
@@ -241,7 +241,7 @@ public static class NativeHostRegistration
         // Leftovers from an interrupted earlier unpack are cleared so stale files can't mix with
         // the new ones.
         if (Directory.Exists(staging)) Directory.Delete(staging, recursive: true);
-        using (var zip = new System.IO.Compression.ZipArchive(embedded, System.IO.Compression.ZipArchiveMode.Read))
+        using (var zip = new ZipArchive(embedded, ZipArchiveMode.Read))
         {
             foreach (var entry in zip.Entries)
             {

@@ -12,8 +12,8 @@ using System.Windows;
 
 namespace SelroRex.App;
 
-/// Browser-integration window: shows whether each browser is set up and registers the
-/// native messaging host with one click.
+/// <summary>Browser-integration window: shows whether each browser is set up and registers the
+/// native messaging host with one click.</summary>
 public partial class SetupWindow : Window
 {
     private readonly System.Windows.Threading.DispatcherTimer _timer;
